@@ -1,0 +1,30 @@
+using System;
+
+namespace FileSyncServer
+{
+    /// <summary>
+    /// Console host: starts the server and runs until a non-empty line is typed.
+    /// </summary>
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            Service.SyncServer server = new Service.SyncServer();
+            server.Start();
+
+            Console.WriteLine("服务已启动...");
+            Console.WriteLine("如果需要停止服务,请输入任意字符按回车");
+
+            // Empty lines are ignored; only a line with text stops the server.
+            while (String.IsNullOrEmpty(Console.ReadLine()))
+            {
+
+            }
+
+            server.Stop();
+            server = null;
+            // Waits for one more line so the console stays open after shutdown.
+            Console.ReadLine();
+        }
+    }
+}

@@ -113,7 +113,7 @@ namespace FileSyncServer.Service
                 {
                     // 继续监听
                     if (IsRunning)
-                        listener.BeginAcceptSocket(_OnAcceptTcpClientCallBack, listener);
+                        listener.BeginAcceptTcpClient(_OnAcceptTcpClientCallBack, listener);
                 }
             }
         }

@@ -25,7 +25,7 @@ namespace FileSyncClient.Service
                     this.Connection.Receive(receivePackage.Size, out _PublicEncryptKeys);
                     if (this._PublicEncryptKeys.Length == receivePackage.Size)
                     {
-                        FileSyncServer.Service.Protocol.SyncMessagePackage messagePackage = new FileSyncServer.Service.Protocol.SyncMessagePackage(FileSyncServer.Service.Protocol.SyncProtocol.TryAuth, FileSyncServer.Service.Utils.EncryptData(this._PublicEncryptKeys, this.Password));
+                        FileSyncServer.Service.Protocol.SyncMessagePackage messagePackage = new FileSyncServer.Service.Protocol.SyncMessagePackage(FileSyncServer.Service.Protocol.SyncProtocol.VerifyPassword, FileSyncServer.Service.Utils.EncryptData(this._PublicEncryptKeys, this.Password));
                         receivePackage = this.Connection.SendAndReceiveReply(messagePackage.GetBytes());
                         this.IsAuthorized = receivePackage.Protocol == FileSyncServer.Service.Protocol.SyncProtocol.OK;
                     }

@@ -59,6 +59,15 @@ namespace FileSyncClient.Service
         }
     }
     /// <summary>
+    /// 文件传输结果
+    /// </summary>
+    public enum TransferFileDataResult
+    {
+        Success,
+        Error,
+        Denial
+    }
+    /// <summary>
     /// 文件同步客户端
     /// </summary>
     public class SyncClient : IDisposable

@@ -21,7 +21,7 @@ namespace FileSyncClient.Service
         public void DownloadFile(string fullName, bool isDirectory)
         {
             FileSyncServer.Service.Protocol.SyncFileMessagePackage sendPackage = new FileSyncServer.Service.Protocol.SyncFileMessagePackage(
-                 FileSyncServer.Service.Protocol.SyncProtocol.FileTransfer, fullName, isDirectory);
+                 FileSyncServer.Service.Protocol.SyncProtocol.DownloadFile, fullName, isDirectory);
            
             sendPackage.IsEmptySize = true;
             FileSyncServer.Service.Protocol.SyncProtocolPackage receivePackage = this.Connection.SendAndReceiveReply(sendPackage.GetBytes());
@@ -39,7 +39,7 @@ namespace FileSyncClient.Service
         }
         private void ReceiveFile(FileSyncServer.Service.Protocol.SyncProtocolPackage package, string baseName)
         {
-            if (package.Protocol == FileSyncServer.Service.Protocol.SyncProtocol.FileData)//文件数据
+            if (package.Protocol == FileSyncServer.Service.Protocol.SyncProtocol.DownloadFile)//文件数据
             {
                 byte[] buffer;
                 if (this.Connection.Receive(package.Size, out buffer))
@@ -82,7 +82,7 @@ namespace FileSyncClient.Service
         {
             if (!dir.Exists) return;
             FileSyncServer.Service.Protocol.SyncFileMessagePackage package = new FileSyncServer.Service.Protocol.SyncFileMessagePackage(
-                  FileSyncServer.Service.Protocol.SyncProtocol.UploadFileTransfer, dir.FullName, true);
+                  FileSyncServer.Service.Protocol.SyncProtocol.UploadFile, dir.FullName, true);
             FileSyncServer.Service.Protocol.SyncProtocolPackage replayPackage = this.Connection.SendAndReceiveReply(package.GetBytes());
             this.OnTransferFileComplete(package, replayPackage);
             foreach (FileInfo file in dir.GetFiles())
@@ -100,7 +100,7 @@ namespace FileSyncClient.Service
         private void TransferFile(string fileName)
         {
             FileSyncServer.Service.Protocol.SyncFileMessagePackage package = new FileSyncServer.Service.Protocol.SyncFileMessagePackage(
-               FileSyncServer.Service.Protocol.SyncProtocol.UploadFileTransfer, fileName);
+               FileSyncServer.Service.Protocol.SyncProtocol.UploadFile, fileName);
             this.Connection.Send(package.GetBytes());
             this.Connection.SendFile(fileName);
             FileSyncServer.Service.Protocol.SyncProtocolPackage replayPackage = this.Connection.ReceiveProtocolPackage();
@@ -109,7 +109,7 @@ namespace FileSyncClient.Service
         public void RemoveFile(string fullName, bool isDirectory)
         {
             FileSyncServer.Service.Protocol.SyncFileMessagePackage sendPackage = new FileSyncServer.Service.Protocol.SyncFileMessagePackage(
-                 FileSyncServer.Service.Protocol.SyncProtocol.DeleteFile, fullName, isDirectory);
+                 FileSyncServer.Service.Protocol.SyncProtocol.RemoveFile, fullName, isDirectory);
 
             sendPackage.IsEmptySize = true;
             FileSyncServer.Service.Protocol.SyncProtocolPackage receivePackage = this.Connection.SendAndReceiveReply(sendPackage.GetBytes());

@@ -110,13 +110,16 @@ namespace FileSync.Tests
             Write(_ServerRoot, "dir/sub/b.txt", "server b");
             Directory.CreateDirectory(Path.Combine(_ServerRoot, "dir", "empty"));
             string file = Write(_ClientRoot, "a.txt", "old local a");
+            string localOnly = Write(_ClientRoot, "local.txt", "only here");
 
             SyncClient client = SignIn();
             client.DownloadFile(file, false);
             client.DownloadFile(Path.Combine(_ClientRoot, "dir"), true);
+            client.DownloadFile(localOnly, false);
             client.Close();
 
             Assert.Equal("server a", File.ReadAllText(file));
+            Assert.Equal("only here", File.ReadAllText(localOnly));
             Assert.Equal("server top", File.ReadAllText(Path.Combine(_ClientRoot, "dir", "top.txt")));
             Assert.Equal("server b", File.ReadAllText(Path.Combine(_ClientRoot, "dir", "sub", "b.txt")));
             Assert.True(Directory.Exists(Path.Combine(_ClientRoot, "dir", "empty")));
@@ -164,9 +167,27 @@ namespace FileSync.Tests
             client.UploadFile(Write(_ClientRoot, "a.txt", "a"));
             Assert.Empty(_Transferred);
 
+            client = SignIn();
             _Server.Stop();
             Assert.False(_Server.IsRunning);
             Assert.False(SignIn().IsSignIn);
+
+            // The request already on its way is served, then the server says Closed; what
+            // follows is not uploaded and must not be reported as a success.
+            client.UploadFile(Write(_ClientRoot, "b.txt", "b"), Write(_ClientRoot, "c.txt", "c"));
+            Assert.Equal(TransferFileDataResult.Error, _Transferred[^1].Result);
+            Assert.False(File.Exists(Path.Combine(_ServerRoot, "c.txt")));
+        }
+
+        [Fact]
+        public void TheConsoleHostSaysWhenItCannotStart()
+        {
+            // The test's own server already holds the configured port.
+            StringWriter output = new StringWriter();
+            Console.SetIn(new StringReader(""));
+            Console.SetOut(output);
+            typeof(SyncServer).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
+            Assert.Equal("服务启动失败", output.ToString().Trim());
         }
 
         [Fact]
@@ -175,8 +196,12 @@ namespace FileSync.Tests
             using (TcpClient raw = new TcpClient("127.0.0.1", ServiceConfig.Instance.ServerPort))
             {
                 NetworkStream stream = raw.GetStream();
+                // The header comes in two parts, the second one only after a pause.
                 byte[] request = new SyncProtocolPackage(SyncProtocol.DownloadFile).GetBytes();
-                stream.Write(request, 0, request.Length);
+                stream.Write(request, 0, 2);
+                System.Threading.Thread.Sleep(200);
+                stream.Write(request, 2, 2);
+                raw.ReceiveTimeout = 5000;
                 byte[] reply = new byte[SyncProtocolPackage.ProtocolPackageSize];
                 stream.ReadExactly(reply);
                 Assert.Equal(SyncProtocol.Denial, SyncProtocolPackage.FromBytes(reply).Protocol);

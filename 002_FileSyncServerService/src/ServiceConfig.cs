@@ -33,6 +33,7 @@ namespace FileSyncServer.Service
                     // No resolver, so external entities in the config file are not fetched.
                     reader.XmlResolver = null;
                     _Instance = (ServiceConfig)serializer.Deserialize(reader);
+                    reader.Close();
                 }
 
                 return _Instance;

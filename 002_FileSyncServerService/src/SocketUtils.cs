@@ -115,7 +115,7 @@ namespace FileSyncServer.Service
                         }
                     }
                 }
-                catch { }
+                catch { hasRead = 0; }
 
                 // 禁用残余文件下载
                 if (hasRead >= fileSize)

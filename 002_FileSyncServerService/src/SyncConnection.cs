@@ -93,10 +93,10 @@ namespace FileSyncServer.Service {
                     _ProtocolPackageBuffer.Add(_ReceiveBuffer[i]);
                 }
 
-                // The next read is chained only while the header is incomplete and more bytes are
-                // already waiting. Otherwise FromBytes gets a short buffer and returns Empty.
-                if (_ProtocolPackageBuffer.Count < SyncProtocolPackage.ProtocolPackageSize && Client.GetStream().DataAvailable) {
-                    Client.GetStream().BeginRead(_ReceiveBuffer, 0, _ReceiveBuffer.Length, _OnReceiveProtocolPackageCallBack, Client.GetStream());
+                // While the header is incomplete the next read is chained for its missing bytes
+                // only, so no payload byte is taken into the header.
+                if (_ProtocolPackageBuffer.Count < SyncProtocolPackage.ProtocolPackageSize) {
+                    Client.GetStream().BeginRead(_ReceiveBuffer, 0, SyncProtocolPackage.ProtocolPackageSize - _ProtocolPackageBuffer.Count, _OnReceiveProtocolPackageCallBack, Client.GetStream());
                     return;
                 }
 

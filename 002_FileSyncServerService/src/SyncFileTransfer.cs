@@ -66,9 +66,8 @@ namespace FileSyncServer.Service
             // The client's flags are not trusted here; a fresh package is built so the size comes
             // from the file on disk.
             SyncFileMessagePackage pck = new SyncFileMessagePackage(SyncProtocol.DownloadFile, package.FullName);
-            // Size is 0 for a missing or empty file, so this branch is not reached from that case;
-            // the header still goes out with size 0 and SendFile writes no bytes.
-            if (pck.Size < 0) Connection.SendProtocol(SyncProtocol.OK);
+            // A file missing on the server gets a plain OK, so the client keeps its own copy.
+            if (!File.Exists(pck.FullName)) Connection.SendProtocol(SyncProtocol.OK);
             else
             {
                 Connection.Send(pck.GetBytes());
@@ -158,7 +157,8 @@ namespace FileSyncServer.Service
         // 接收文件操作方法
         void ReceiveFile(SyncProtocolPackage package)
         {
-            // Only UploadFile is acted on; any other protocol value gets no reply at all.
+            // Only UploadFile is acted on; any other protocol value gets no reply at all. A path
+            // that is neither file nor folder, such as one outside the root, gets Error.
             if (package.Protocol == SyncProtocol.UploadFile)
             {
                 byte[] buffer = null; 
@@ -195,12 +195,14 @@ namespace FileSyncServer.Service
                         catch { isOK = false; }
 
                         // ReceiveFile returns true only when the full declared size was read and
-                        // copied into place.
-                        if (isOK && Connection.ReceiveFile(msg.FullName, msg.Size))
+                        // copied into place; it runs first so the body is read off the stream
+                        // even when the folder could not be made.
+                        if (Connection.ReceiveFile(msg.FullName, msg.Size) && isOK)
                             Connection.SendProtocol(SyncProtocol.OK);
                         else
                             Connection.SendProtocol(SyncProtocol.Error);
                     }
+                    else Connection.SendProtocol(SyncProtocol.Error);
                 }
                 else
                 {
@@ -219,7 +221,7 @@ namespace FileSyncServer.Service
         public void RemoveFile(SyncProtocolPackage package)
         {
             // Deletion is recursive for folders; a path outside the root gives null FullName and,
-            // like an unmatched type, gets no reply.
+            // like an unmatched type, gets Error.
             if (Connection.Authorization.IsAuthorized)
             {
                 byte[] bytes = null;
@@ -250,7 +252,7 @@ namespace FileSyncServer.Service
                             Connection.SendProtocol(SyncProtocol.Error);
                         }
                     }
-
+                    else Connection.SendProtocol(SyncProtocol.Error);
                 }
                 else
                 {

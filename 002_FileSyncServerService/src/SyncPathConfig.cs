@@ -43,7 +43,7 @@ namespace FileSyncServer.Service
             {
                 // Drops everything up to the first colon, so "C:\\x\\y" becomes "\\x\\y" and is
                 // then placed under the root.
-                int i = fullName.Replace("..", "").IndexOf(':');
+                int i = fullName.IndexOf(':');
                 if (i != -1)
                 {
                     fullName = fullName.Substring(i + 1);

@@ -64,7 +64,7 @@ namespace FileSyncServer.Service
         {
             // Default key size of the provider; public blob only for the client, full blob kept
             // for decryption.
-            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+            using RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
             publicKeys = rsa.ExportCspBlob(false);
 
             return rsa.ExportCspBlob(true);
@@ -79,7 +79,7 @@ namespace FileSyncServer.Service
         public static byte[] EncryptData(byte[] publicKeys, string text)
         {
             byte[] bytes = GetBytes(text);
-            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+            using RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
             rsa.ImportCspBlob(publicKeys);
             // false selects PKCS#1 v1.5 padding; DecryptData must use the same setting.
             return rsa.Encrypt(bytes, false);
@@ -93,7 +93,7 @@ namespace FileSyncServer.Service
         /// <returns></returns>
         public static string DecryptData(byte[] privateKeys, byte[] data)
         {
-            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+            using RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
             rsa.ImportCspBlob(privateKeys);
             byte[] bytes = rsa.Decrypt(data, false);
 

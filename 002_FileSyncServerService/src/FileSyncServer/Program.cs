@@ -3,20 +3,24 @@ using System;
 namespace FileSyncServer
 {
     /// <summary>
-    /// Console host: starts the server and runs until a non-empty line is typed.
+    /// Console host: starts the server and runs until a non-empty line is typed or input ends.
     /// </summary>
     class Program
     {
         static void Main(string[] args)
         {
             Service.SyncServer server = new Service.SyncServer();
-            server.Start();
+            if (!server.Start())
+            {
+                Console.WriteLine("服务启动失败");
+                return;
+            }
 
             Console.WriteLine("服务已启动...");
             Console.WriteLine("如果需要停止服务,请输入任意字符按回车");
 
-            // Empty lines are ignored; only a line with text stops the server.
-            while (String.IsNullOrEmpty(Console.ReadLine()))
+            // Empty lines are ignored; a line with text, or the end of input, stops the server.
+            while (Console.ReadLine() == String.Empty)
             {
 
             }

@@ -55,6 +55,7 @@ namespace FileSyncClient.Service
                 case FileSyncServer.Service.Protocol.SyncProtocol.Denial: this.Result = TransferFileDataResult.Denial; break;
                 case FileSyncServer.Service.Protocol.SyncProtocol.Error: this.Result = TransferFileDataResult.Error; break;
                 case FileSyncServer.Service.Protocol.SyncProtocol.OK: this.Result = TransferFileDataResult.Success; break;
+                default: this.Result = TransferFileDataResult.Error; break;
             }
         }
     }

@@ -106,6 +106,7 @@ namespace FileSyncClient.Service
             if (IsConnected) this.Close();
             if (this.Server != null)
             {
+                this.Server.Close();
                 this.Server = null;
             }
         }

@@ -48,14 +48,14 @@ namespace FileSyncClient.Service
                     if (!IsWithin(baseName, receivePackage.FullName)) return;
                     if (receivePackage.IsDirectory)
                     {
-                        OnReceiveFileComplete(receivePackage);
                         Directory.CreateDirectory(receivePackage.FullName);
+                        OnReceiveFileComplete(receivePackage);
                     }
                     else if (receivePackage.IsFile)
                     {
-                        OnReceiveFileComplete(receivePackage);
                         Directory.CreateDirectory(Path.GetDirectoryName(receivePackage.FullName));
                         this.Connection.ReceiveFile(receivePackage.FullName, receivePackage.Size);
+                        OnReceiveFileComplete(receivePackage);
                     }
                     if (receivePackage.IsMulriple) this.ReceiveFile(this.Connection.ReceiveProtocolPackage(), baseName);
                 }

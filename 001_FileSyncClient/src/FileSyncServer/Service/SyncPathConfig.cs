@@ -33,7 +33,7 @@ namespace FileSyncServer.Service
             if (!string.IsNullOrEmpty(fullName))
             {
                 int index;
-                if ((index = fullName.Replace("..", "").IndexOf(':'))!=-1)
+                if ((index = fullName.IndexOf(':'))!=-1)
                 {
                     fullName = fullName.Substring(index + 1);
                 }

@@ -26,20 +26,20 @@ namespace FileSyncServer.Service
         /// </summary>
         public static byte[] GetEncryptKeys(out byte[] publicKeys)
         {
-            RSACryptoServiceProvider RSAProvider = new RSACryptoServiceProvider();
+            using RSACryptoServiceProvider RSAProvider = new RSACryptoServiceProvider();
             publicKeys = RSAProvider.ExportCspBlob(false);
             return RSAProvider.ExportCspBlob(true);//私钥
         }
         public static byte[] EncryptData(byte[] publicKeys, string text)
         {
             byte[] data = GetBytes(text);
-            RSACryptoServiceProvider RSAProvider = new RSACryptoServiceProvider();
+            using RSACryptoServiceProvider RSAProvider = new RSACryptoServiceProvider();
             RSAProvider.ImportCspBlob(publicKeys);
             return RSAProvider.Encrypt(data, false);
         }
         public static string DecryptData(byte[] privateKeys, byte[] data)
         {
-            RSACryptoServiceProvider RSAProvider = new RSACryptoServiceProvider();
+            using RSACryptoServiceProvider RSAProvider = new RSACryptoServiceProvider();
             RSAProvider.ImportCspBlob(privateKeys);
             byte[] result = RSAProvider.Decrypt(data, false);
            

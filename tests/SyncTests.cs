@@ -222,7 +222,7 @@ namespace FileSync.Tests
             Assert.Equal(SyncProtocol.UploadFile, header.Protocol);
             Assert.Equal(bytes.Length - SyncProtocolPackage.ProtocolPackageSize, header.Size);
             Assert.Equal(file, message.FullName);
-            Assert.True(message.IsFile && message.IsMulriple);
+            Assert.True(message.IsFile && message.IsMultiple);
             Assert.Equal(5, message.Size);
         }
     }

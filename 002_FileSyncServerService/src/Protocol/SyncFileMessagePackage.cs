@@ -21,7 +21,7 @@ namespace FileSyncServer.Service.Protocol
             Unknown = 0x00,
             File = 0x01,
             Directory = 0x02,
-            IsMulriple = 0x04,
+            IsMultiple = 0x04,
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace FileSyncServer.Service.Protocol
         {
             MessageType = FileMessageType.File;
             FullName = fileName;
-            IsMulriple = false;
+            IsMultiple = false;
             Protocol = protocol;
         }
 
@@ -47,7 +47,7 @@ namespace FileSyncServer.Service.Protocol
         {
             MessageType = isDirectory ? FileMessageType.Directory : FileMessageType.File;
             FullName = fullName;
-            IsMulriple = false;
+            IsMultiple = false;
             Protocol = protocol;
         }
 
@@ -57,11 +57,11 @@ namespace FileSyncServer.Service.Protocol
         /// <param name="protocol"></param>
         /// <param name="fullName"></param>
         /// <param name="isDirectory"></param>
-        public SyncFileMessagePackage(SyncProtocol protocol, string fullName, bool isDirectory, bool isMulriple)
+        public SyncFileMessagePackage(SyncProtocol protocol, string fullName, bool isDirectory, bool isMultiple)
         {
             MessageType = isDirectory ? FileMessageType.Directory : FileMessageType.File;
             FullName = fullName;
-            IsMulriple = isMulriple;
+            IsMultiple = isMultiple;
             Protocol = protocol;
         }
 
@@ -107,7 +107,7 @@ namespace FileSyncServer.Service.Protocol
         /// <summary>
         /// 获取一个值，表示是否是一个文件传输
         /// </summary>
-        public bool IsMulriple { get; private set; }
+        public bool IsMultiple { get; private set; }
 
         /// <summary>
         /// 提示包大小为空
@@ -161,10 +161,10 @@ namespace FileSyncServer.Service.Protocol
         /// </remarks>
         public virtual byte[] GetBytes()
         {
-            if (IsMulriple)
+            if (IsMultiple)
             {
                 // Sets the flag on the stored type, so later reads of MessageType keep it.
-                MessageType = MessageType | FileMessageType.IsMulriple;
+                MessageType = MessageType | FileMessageType.IsMultiple;
             }
 
             List<byte> bytes = new List<byte>();
@@ -190,7 +190,7 @@ namespace FileSyncServer.Service.Protocol
             {
                 // 开始解析包
                 package.MessageType = (FileMessageType)data[0];
-                package.IsMulriple = ((byte)package.MessageType & (byte)FileMessageType.IsMulriple) == (byte)FileMessageType.IsMulriple;
+                package.IsMultiple = ((byte)package.MessageType & (byte)FileMessageType.IsMultiple) == (byte)FileMessageType.IsMultiple;
 
                 // Bytes 1 to 4 are the size; the path starts at byte 5.
                 byte[] size = new byte[4];

@@ -57,7 +57,7 @@ namespace FileSyncClient.Service
                         this.Connection.ReceiveFile(receivePackage.FullName, receivePackage.Size);
                         OnReceiveFileComplete(receivePackage);
                     }
-                    if (receivePackage.IsMulriple) this.ReceiveFile(this.Connection.ReceiveProtocolPackage(), baseName);
+                    if (receivePackage.IsMultiple) this.ReceiveFile(this.Connection.ReceiveProtocolPackage(), baseName);
                 }
             }
         }
@@ -83,8 +83,8 @@ namespace FileSyncClient.Service
             if (!dir.Exists) return;
             FileSyncServer.Service.Protocol.SyncFileMessagePackage package = new FileSyncServer.Service.Protocol.SyncFileMessagePackage(
                   FileSyncServer.Service.Protocol.SyncProtocol.UploadFile, dir.FullName, true);
-            FileSyncServer.Service.Protocol.SyncProtocolPackage replayPackage = this.Connection.SendAndReceiveReply(package.GetBytes());
-            this.OnTransferFileComplete(package, replayPackage);
+            FileSyncServer.Service.Protocol.SyncProtocolPackage replyPackage = this.Connection.SendAndReceiveReply(package.GetBytes());
+            this.OnTransferFileComplete(package, replyPackage);
             foreach (FileInfo file in dir.GetFiles())
             {
                 this.TransferFile(file.FullName);
@@ -103,8 +103,8 @@ namespace FileSyncClient.Service
                FileSyncServer.Service.Protocol.SyncProtocol.UploadFile, fileName);
             this.Connection.Send(package.GetBytes());
             this.Connection.SendFile(fileName);
-            FileSyncServer.Service.Protocol.SyncProtocolPackage replayPackage = this.Connection.ReceiveProtocolPackage();
-            this.OnTransferFileComplete(package, replayPackage);
+            FileSyncServer.Service.Protocol.SyncProtocolPackage replyPackage = this.Connection.ReceiveProtocolPackage();
+            this.OnTransferFileComplete(package, replyPackage);
         }
         public void RemoveFile(string fullName, bool isDirectory)
         {

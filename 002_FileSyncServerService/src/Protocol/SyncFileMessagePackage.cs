@@ -89,7 +89,7 @@ namespace FileSyncServer.Service.Protocol
             {
                 // Bitwise test, so a byte with both File and Directory set counts as both; callers
                 // check IsFile or IsDirectory first by their own order.
-                return !String.IsNullOrEmpty(FullName) && ((byte)MessageType & (byte)FileMessageType.File) == (byte)FileMessageType.File;
+                return !String.IsNullOrEmpty(FullName) && (MessageType & FileMessageType.File) == FileMessageType.File;
             }
         }
 
@@ -100,7 +100,7 @@ namespace FileSyncServer.Service.Protocol
         {
             get
             {
-                return !String.IsNullOrEmpty(FullName) && ((byte)MessageType & (byte)FileMessageType.Directory) == (byte)FileMessageType.Directory;
+                return !String.IsNullOrEmpty(FullName) && (MessageType & FileMessageType.Directory) == FileMessageType.Directory;
             }
         }
 
@@ -190,12 +190,10 @@ namespace FileSyncServer.Service.Protocol
             {
                 // 开始解析包
                 package.MessageType = (FileMessageType)data[0];
-                package.IsMultiple = ((byte)package.MessageType & (byte)FileMessageType.IsMultiple) == (byte)FileMessageType.IsMultiple;
+                package.IsMultiple = (package.MessageType & FileMessageType.IsMultiple) == FileMessageType.IsMultiple;
 
                 // Bytes 1 to 4 are the size; the path starts at byte 5.
-                byte[] size = new byte[4];
-                Array.Copy(data, 1, size, 0, size.Length);
-                package.Size = BitConverter.ToInt32(size, 0);
+                package.Size = BitConverter.ToInt32(data, 1);
 
                 package.FullName = SyncPathConfig.CombineRootPath(Utils.GetString(data, 5));
             }

@@ -52,7 +52,7 @@ namespace FileSyncServer.Service.Protocol {
             try {
                 // Codes outside the enum still cast without error and are passed on as they are.
                 // Only a code of 0 reads as Empty.
-                return new SyncProtocolPackage((SyncProtocol)BitConverter.ToUInt16(new byte[] { data[0], data[1] }, 0), BitConverter.ToUInt16(data, 2));
+                return new SyncProtocolPackage((SyncProtocol)BitConverter.ToUInt16(data, 0), BitConverter.ToUInt16(data, 2));
             }
             catch {
                 return Empty;

@@ -93,7 +93,7 @@ namespace FileSyncClient.Service
         internal FileSyncServer.Service.Protocol.SyncProtocolPackage ReceiveProtocolPackage()
         {
             byte[] buffer;
-            if (this.Receive(4,out buffer))
+            if (this.Receive(FileSyncServer.Service.Protocol.SyncProtocolPackage.ProtocolPackageSize,out buffer))
             {
                 return FileSyncServer.Service.Protocol.SyncProtocolPackage.FromBytes(buffer);
             }

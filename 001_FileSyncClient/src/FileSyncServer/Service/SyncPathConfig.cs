@@ -37,7 +37,7 @@ namespace FileSyncServer.Service
                 {
                     fullName = fullName.Substring(index + 1);
                 }
-                fullName = fullName.TrimStart(new char[]{ '/','\\','/','\\'});
+                fullName = fullName.TrimStart('/', '\\');
                 return Path.Combine(RootPath, fullName);
             }
             else return RootPath;
